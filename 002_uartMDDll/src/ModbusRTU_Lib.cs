@@ -133,7 +133,7 @@ namespace uartMD_Dll
             sScanWhich = 0;
             System.Threading.Thread.Sleep(100);
 
-            Modbus_Pro xModbus_Pro = new Modbus_Pro((byte)slaveAddr, 0);
+            PRIVEZO.VelnefenModbusLib xModbus_Pro = new PRIVEZO.VelnefenModbusLib((byte)slaveAddr, 0);
             byte[] sendBuf = xModbus_Pro.makeModbusRtu_Packaget(cmdTe, addrTe, lenTe, msgBuf, msgLen);
             myUartFy.Write(sendBuf, 0, sendBuf.Length);
             this.ModbusRTU_EventCallback("F00", null);
@@ -239,7 +239,7 @@ namespace uartMD_Dll
                 this.ModbusRTU_DecodeCallback("PE0", msgByte);
                 return;
             }
-            int calcCrc = MY_DataChange.CRCCalc(msgByte, msgByte.Length - 2);
+            int calcCrc = PRIVEZO.MY_DataChange.CRCCalc(msgByte, msgByte.Length - 2);
             int recvCrc = msgByte[msgByte.Length - 1];
             // The checksum travels low byte first, so the last byte is the high half. For example,
             // bytes 0x12,0x34 at the end give 0x3412.
@@ -341,7 +341,7 @@ namespace uartMD_Dll
             if (sScanDelayTime < sScanTimeThr)
                 return;
             sScanDelayTime = 0;
-            Modbus_Pro xModbus_Pro = new Modbus_Pro((byte)mListDeviceNode[sScanWhich].xSlaveAddr, 0);
+            PRIVEZO.VelnefenModbusLib xModbus_Pro = new PRIVEZO.VelnefenModbusLib((byte)mListDeviceNode[sScanWhich].xSlaveAddr, 0);
             // Each tick sends at most one request and advances the step. Empty reads fall through
             // to the next step in the same tick, in the order coils, discrete inputs, holding
             // registers, input registers.
