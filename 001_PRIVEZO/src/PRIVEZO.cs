@@ -290,6 +290,51 @@ namespace PRIVEZO
 
             return rc;
         }
+        /// <summary>Modbus RTU通讯数据解码。
+        /// Modbus RTU通讯数据解码。
+        /// </summary>
+        /// <param name="msgBuf">接收数据包</param>
+        /// <param name="msgLen">数据包长度 </param>
+        public void decodeModbusRtuMsg(byte[] msgBuf, int msgLen)
+        {
+            // Replies that the checker rejects (1 address or length, 2 exception, 3 CRC) are
+            // dropped. Index 1 is the function code, index 2 the byte count, data from index 3.
+            int rc = decodeModbusRtuMsg(deviceAddr, msgBuf, msgLen);
+            if ((rc == 1) || (rc == 2) || (rc == 3))
+                return;
+
+            int n = msgBuf[2];
+            byte[] tempBuffer;
+            switch (msgBuf[1])
+            {
+                case 1:
+                case 2:
+                    if (3 + n + 2 > msgLen)
+                        return;
+                    // Each data byte expands to 8 entries, least significant bit first.
+                    tempBuffer = new byte[n * 8];
+                    for (int i = 0; i < n * 8; i++)
+                        tempBuffer[i] = (byte)((msgBuf[3 + i / 8] >> (i % 8)) & 0x01);
+                    this.mMDRTU_Event(msgBuf[1], tempBuffer, n * 8);
+                    break;
+                case 3:
+                case 4:
+                    if (3 + n + 2 > msgLen)
+                        return;
+                    tempBuffer = new byte[n];
+                    Array.Copy(msgBuf, 3, tempBuffer, 0, n);
+                    this.mMDRTU_Event(msgBuf[1], tempBuffer, n);
+                    break;
+                case 5:
+                case 6:
+                case 15:
+                case 16:
+                    this.mMDRTU_Event(msgBuf[1], null, 0);
+                    break;
+                default:
+                    break;
+            }
+        }
         #endregion
 
         #region Modbus TCP
