@@ -30,6 +30,9 @@ namespace uartMD_Dll
         private int sScanTimeThr = 2;//多少时基内完成判断
         private bool sStartModbusWork = false;
         private int sTempSlaveAddr = 0;
+        private byte[] sRecvBuf = new byte[1024];//接收缓存
+        private int sRecvLen = 0;//缓存中未成帧的字节数
+        private long sRecvTick = 0;
         public ModbusRTU_Lib(string comnum,int buad,int dataLen,string chklen,string stoplen,int scantime)
         {
             mComNum=comnum;
@@ -204,22 +207,54 @@ namespace uartMD_Dll
             {
                 try
                 {
-                    byte[] recvBuf = new byte[1024];
-                    // One event can hold part of a reply or more than one reply, and every call is
-                    // decoded as a separate frame.
-                    int recvLen = myUartFy.Read(recvBuf, 0, recvBuf.Length);//读取数据
-                    if (recvLen > 0)
+                    // One event can hold part of a reply or more than one reply, so the bytes are
+                    // kept until the frame that the function code implies is whole. Bytes left from
+                    // a broken frame are dropped after 50 ms without data.
+                    if (Environment.TickCount64 - sRecvTick > 50)
+                        sRecvLen = 0;
+                    sRecvLen += myUartFy.Read(sRecvBuf, sRecvLen, sRecvBuf.Length - sRecvLen);//读取数据
+                    int recvLen;
+                    while ((recvLen = this.rtuFrameLen()) <= sRecvLen)
                     {
                         byte[] recvBuf2 = new byte[recvLen];
-                        Array.Copy(recvBuf, 0, recvBuf2, 0, recvLen);
+                        Array.Copy(sRecvBuf, 0, recvBuf2, 0, recvLen);
+                        sRecvLen -= recvLen;
+                        Array.Copy(sRecvBuf, recvLen, sRecvBuf, 0, sRecvLen);
                         this.ModbusRTU_EventCallback("M00", recvBuf2);
                         this.msgDecode(recvBuf2);
                     }
+                    sRecvTick = Environment.TickCount64;
                 }
                 catch (Exception ex)
                 {
                     Console.WriteLine("通信出错提示:" + ex.Message);
                 }
+            }
+        }
+
+        private int rtuFrameLen()
+        {
+            // Length of the reply at the start of sRecvBuf: 5 for an exception reply, 5 plus the
+            // byte count for a read, 8 for a write echo, and for other function codes all that
+            // has come. int.MaxValue while too few bytes have come to tell.
+            if (sRecvLen < 2)
+                return int.MaxValue;
+            if (sRecvBuf[1] > 0x80)
+                return 5;
+            switch (sRecvBuf[1])
+            {
+                case 1:
+                case 2:
+                case 3:
+                case 4:
+                    return (sRecvLen < 3) ? int.MaxValue : 5 + sRecvBuf[2];
+                case 5:
+                case 6:
+                case 0x0f:
+                case 0x10:
+                    return 8;
+                default:
+                    return sRecvLen;
             }
         }
 

@@ -71,6 +71,11 @@ namespace uartMD_Dll.Tests
         private void AssertReply(string decoded, params byte[] reply)
         {
             device.Write(reply, 0, reply.Length);
+            AssertReported(decoded, reply);
+        }
+
+        private void AssertReported(string decoded, byte[] reply)
+        {
             (string code, byte[] msg) raw = Next();
             Assert.Equal("M00", raw.code);
             Assert.Equal(reply, raw.msg);
@@ -152,6 +157,12 @@ namespace uartMD_Dll.Tests
             AssertReply("AE0", 0x02, 0x03, 0x02, 0x00, 0x01, 0x3D, 0x84);
             AssertReply("PE0", 0x01, 0x83, 0x02, 0xC0, 0xF1);
             AssertReply("CE0", 0x01, 0x03, 0x02, 0x00, 0x01, 0x79, 0x85);
+            // A reply that comes over two reads is reported once, whole.
+            byte[] reply = { 0x01, 0x03, 0x02, 0x00, 0x01, 0x79, 0x84 };
+            device.Write(reply, 0, 3);
+            Thread.Sleep(20);
+            device.Write(reply, 3, 4);
+            AssertReported("D03", reply);
         }
     }
 
