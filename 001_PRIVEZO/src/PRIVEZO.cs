@@ -11,13 +11,13 @@ namespace PRIVEZO
     {
         public delegate void MDTCP_EventHandler(byte cmd, byte[] msg, int len); // 定义委托类型
         public delegate void MDRTU_EventHandler(byte cmd, byte[] msg, int len); // 定义委托类型
-        private VelnefenModbusLib.MDTCP_EventHandler mMDTCP_Event; //声明一个委托对象
+        private VelnefenModbusLib.MDTCP_EventHandler mMDTCP_Event = delegate { }; //声明一个委托对象
         public event VelnefenModbusLib.MDTCP_EventHandler mMDTCP_EventCallback
         {
             add { this.mMDTCP_Event += value; }
             remove { this.mMDTCP_Event -= value; }
         }
-        private VelnefenModbusLib.MDRTU_EventHandler mMDRTU_Event; //声明一个委托对象
+        private VelnefenModbusLib.MDRTU_EventHandler mMDRTU_Event = delegate { }; //声明一个委托对象
         public event VelnefenModbusLib.MDRTU_EventHandler mMDRTU_EventCallback
         {
             add { this.mMDRTU_Event += value; }
@@ -373,8 +373,8 @@ namespace PRIVEZO
 
             int n, l, h;
             byte[] tempBuffer;
-            // Every branch that reaches a listener invokes mMDTCP_Event directly, so a handler
-            // must be subscribed before this is called.
+            // Every branch that reaches a listener invokes mMDTCP_Event, which holds an empty
+            // handler, so this can be called before anyone subscribes.
             switch (msgBuf[7])
             {
                 case 1:

@@ -10,9 +10,9 @@ namespace uartMD_Dll
     public class ModbusRTU_Lib
     {
         public delegate void ModbusRTU_EventHandler(string result, byte[] msg);
-        public event ModbusRTU_EventHandler ModbusRTU_EventCallback;
+        public event ModbusRTU_EventHandler ModbusRTU_EventCallback = delegate { };
         public delegate void ModbusRTU_DecodeHandler(string result, byte[] msg);
-        public event ModbusRTU_DecodeHandler ModbusRTU_DecodeCallback;
+        public event ModbusRTU_DecodeHandler ModbusRTU_DecodeCallback = delegate { };
 
         private System.IO.Ports.SerialPort myUartFy = new SerialPort();
         private string mComNum;

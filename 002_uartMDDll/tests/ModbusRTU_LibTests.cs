@@ -87,6 +87,8 @@ namespace uartMD_Dll.Tests
         [Fact]
         public void OpenChecksThePortAndItsSettings()
         {
+            // With no one subscribed, the missing port is still refused rather than thrown on.
+            Assert.False(new ModbusRTU_Lib("/dev/ttyUSB89", 9600, 8, "None", "1", 10).openUartOfModbus());
             Create("/dev/ttyUSB89", "None", "1");
             Assert.False(modbus.openUartOfModbus());
             Assert.Equal("E00", Next().code);
