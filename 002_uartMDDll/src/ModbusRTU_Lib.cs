@@ -97,7 +97,7 @@ namespace uartMD_Dll
                 return false; 
             }
             this.openCom();//打开串口设置
-            return true;
+            return myUartFy.IsOpen;
         }
         public bool closeUartOfModbus()
         {
