@@ -392,11 +392,11 @@ namespace PRIVEZO
                         return;
 
                     int value1;
-                    int omc;
+                    int bitCount;
                     // Each data byte expands to 8 entries, least significant bit first, so
                     // trailing padding bits beyond the requested coil count are passed on as well.
-                    omc = n * 8;
-                    tempBuffer = new byte[omc];
+                    bitCount = n * 8;
+                    tempBuffer = new byte[bitCount];
                     int index1 = 0;
                     for (int i = 0; i < n; i++)
                     {
@@ -413,11 +413,11 @@ namespace PRIVEZO
                     }
                     if (msgBuf[7] == 0x01)
                     {
-                        this.mMDTCP_Event(0x01, tempBuffer, omc);
+                        this.mMDTCP_Event(0x01, tempBuffer, bitCount);
                     }
                     else
                     {
-                        this.mMDTCP_Event(0x02, tempBuffer, omc);
+                        this.mMDTCP_Event(0x02, tempBuffer, bitCount);
                     }
                     break;
                 case 3:
@@ -435,9 +435,9 @@ namespace PRIVEZO
                     if ((9 + h > msgLen) || (9 + h > msgBuf.Length))
                         return;
                     tempBuffer = new byte[h];
-                    for (int guet = 0; guet < (h); guet++)
+                    for (int i = 0; i < (h); i++)
                     {
-                        tempBuffer[guet] = msgBuf[guet + 9];
+                        tempBuffer[i] = msgBuf[i + 9];
                     }
                     if (msgBuf[7] == 0x03)
                     {
@@ -626,10 +626,10 @@ namespace PRIVEZO
                 CRC16 ^= msgBuf[i];
                 for (byte j = 0; j < 8; j++)  //8
                 {
-                    int krc = CRC16 & 1;
+                    int lowBit = CRC16 & 1;
                     CRC16 >>= 1;
                     CRC16 &= 0x7FFF;
-                    if (krc == 1)
+                    if (lowBit == 1)
                         CRC16 ^= 0xa001;
                     CRC16 &= 0xFFFF;
                 }

@@ -341,11 +341,11 @@ namespace uartMD_Dll
             // The timer fires every 20 ms; a poll goes out every sScanTimeThr ticks. For example,
             // a threshold of 5 sends one request per 100 ms.
             this.vTimer = new System.Timers.Timer(20);
-            this.vTimer.Elapsed += this.myTime5ms_Task;
+            this.vTimer.Elapsed += this.myTime20ms_Task;
             this.vTimer.AutoReset = true;
             this.vTimer.Enabled = true;
         }
-        private void myTime5ms_Task(Object source, ElapsedEventArgs e)
+        private void myTime20ms_Task(Object source, ElapsedEventArgs e)
         {
             this.scanModbusSlaveDevice();
         }
