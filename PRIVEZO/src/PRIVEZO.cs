@@ -198,10 +198,9 @@ namespace PRIVEZO
         /// </summary>
         public byte[] makeModbusTcp_05_Packaget(int addrTe, bool onoff)
         {
-            byte[] resultBuf;
             byte[] sendBuf = new byte[2];
             // Modbus coil writes use 0xFF00 for on and 0x0000 for off.
-            if (onoff == true)
+            if (onoff)
             {
                 sendBuf[0] = 0xFF;
                 sendBuf[1] = 0x00;
@@ -211,9 +210,7 @@ namespace PRIVEZO
                 sendBuf[0] = 0x00;
                 sendBuf[1] = 0x00;
             }
-            resultBuf = makeModbusTcp_Packaget(0x05, addrTe, 1, sendBuf, 1);
-
-            return resultBuf;
+            return makeModbusTcp_Packaget(0x05, addrTe, 1, sendBuf, 1);
         }
 
         /// <summary>生成Modbus　Package包数组。
@@ -226,9 +223,7 @@ namespace PRIVEZO
             // The register value is sent high byte first, and the sign bit is carried as-is.
             sendBuf[0] = (byte)((valueRe >> 8) & 0xFF);
             sendBuf[1] = (byte)(valueRe & 0xFF);
-            byte[] resultBuf = makeModbusTcp_Packaget(0x06, addrTe, 1, sendBuf, 1);
-
-            return resultBuf;
+            return makeModbusTcp_Packaget(0x06, addrTe, 1, sendBuf, 1);
         }
 
         /// <summary>生成Modbus　Package包数组。
@@ -239,9 +234,7 @@ namespace PRIVEZO
         {
             // The byte count comes from msgBuf.Length, so msgBuf must hold exactly the packed coil
             // bytes. len is the coil count.
-            byte[] resultBuf = makeModbusTcp_Packaget(0x0f, addrTe, len, msgBuf, msgBuf.Length);
-
-            return resultBuf;
+            return makeModbusTcp_Packaget(0x0f, addrTe, len, msgBuf, msgBuf.Length);
         }
 
         /// <summary>生成Modbus　Package包数组。
@@ -252,9 +245,7 @@ namespace PRIVEZO
         {
             // len is passed as both the register count and msgLen, so msgBuf must hold 2*len
             // bytes.
-            byte[] resultBuf = makeModbusTcp_Packaget(0x10, addrTe, len, msgBuf, len);
-
-            return resultBuf;
+            return makeModbusTcp_Packaget(0x10, addrTe, len, msgBuf, len);
         }
         #endregion
 
@@ -268,8 +259,6 @@ namespace PRIVEZO
         {
             // Return codes: 0 accepted, 1 wrong address or too short, 2 function above 0x80, 3 CRC
             // mismatch, 4 unsupported function.
-            int rc = 0;
-
             // msgBuf[0] is read before the length test, so msgBuf must not be empty.
             if ((deviceAddr != msgBuf[0]) || (msgLen < 4))
                 return 1;
@@ -288,7 +277,7 @@ namespace PRIVEZO
             if ((msgBuf[1] > 0x04) && (msgBuf[1] != 0x41) && (msgBuf[1] != 0x42) && (msgBuf[1] != 0x43))//功能码未定义
                 return 4;
 
-            return rc;
+            return 0;
         }
         /// <summary>Modbus RTU通讯数据解码。
         /// Modbus RTU通讯数据解码。
@@ -371,7 +360,7 @@ namespace PRIVEZO
                 return;
             }
 
-            int n, l, h;
+            int n, l;
             byte[] tempBuffer;
             // Every branch that reaches a listener invokes mMDTCP_Event, which holds an empty
             // handler, so this can be called before anyone subscribes.
@@ -392,10 +381,9 @@ namespace PRIVEZO
                         return;
 
                     int value1;
-                    int bitCount;
                     // Each data byte expands to 8 entries, least significant bit first, so
                     // trailing padding bits beyond the requested coil count are passed on as well.
-                    bitCount = n * 8;
+                    int bitCount = n * 8;
                     tempBuffer = new byte[bitCount];
                     int index1 = 0;
                     for (int i = 0; i < n; i++)
@@ -427,25 +415,24 @@ namespace PRIVEZO
                     n = msgBuf[8];
                     l = msgBuf[4];
                     l = (l << 8) + msgBuf[5];
-                    // h is a byte count, not a register count. Listeners get raw bytes with each
+                    // n is a byte count, not a register count. Listeners get raw bytes with each
                     // register high byte first.
-                    h = n;
-                    if (l != (3 + h))
+                    if (l != (3 + n))
                         return;
-                    if ((9 + h > msgLen) || (9 + h > msgBuf.Length))
+                    if ((9 + n > msgLen) || (9 + n > msgBuf.Length))
                         return;
-                    tempBuffer = new byte[h];
-                    for (int i = 0; i < (h); i++)
+                    tempBuffer = new byte[n];
+                    for (int i = 0; i < n; i++)
                     {
                         tempBuffer[i] = msgBuf[i + 9];
                     }
                     if (msgBuf[7] == 0x03)
                     {
-                        this.mMDTCP_Event(0x03, tempBuffer, h);     //接收到读4X指令的返回信号
+                        this.mMDTCP_Event(0x03, tempBuffer, n);     //接收到读4X指令的返回信号
                     }
                     else
                     {
-                        this.mMDTCP_Event(0x04, tempBuffer, h);    //接收到读3X指令的返回信号
+                        this.mMDTCP_Event(0x04, tempBuffer, n);    //接收到读3X指令的返回信号
                     }
                     break;
                 case 5:
@@ -461,8 +448,6 @@ namespace PRIVEZO
                 default:
                     break;
             }
-
-            return;
         }
         #endregion
     }
@@ -482,8 +467,7 @@ namespace PRIVEZO
 
             for (int i = 0; i < len; i++)
             {
-                int temp = msg[i];
-                result += temp.ToString();
+                result += msg[i].ToString();
                 result += ",";
             }
 
@@ -494,7 +478,6 @@ namespace PRIVEZO
         /// </summary>
         public static string byteArray_HexStr(byte[] msg, int len)
         {
-            string result;
             // Each byte takes 3 chars, two hex digits and a space, so the string ends with a
             // space. Example: {0xC0, 0x01} gives "C0 01 ".
             char[] resultMsg = new char[len * 3];
@@ -507,9 +490,7 @@ namespace PRIVEZO
                 resultMsg[k++] = HexByte_Char(lowData);
                 resultMsg[k++] = ' ';
             }
-            result = new string(resultMsg);
-
-            return result;
+            return new string(resultMsg);
         }
 
         /// <summary>十六进制字符串的前两个字符转换成Byte：C0转成0xC0
@@ -568,18 +549,17 @@ namespace PRIVEZO
         public static byte AsciiToBCD_Low(byte tData)
         {
             byte result = 0;
-            char temp = (char)tData;
-            if ((temp >= 'A') && (temp <= 'F'))
+            if ((tData >= 'A') && (tData <= 'F'))
             {
-                result = (byte)(temp - 'A' + 10);
+                result = (byte)(tData - 'A' + 10);
             }
-            else if ((temp >= '0') && (temp <= '9'))
+            else if ((tData >= '0') && (tData <= '9'))
             {
-                result = (byte)(temp - '0');
+                result = (byte)(tData - '0');
             }
-            else if ((temp >= 'a') && (temp <= 'f'))
+            else if ((tData >= 'a') && (tData <= 'f'))
             {
-                result = (byte)(temp - 'a' + 10);
+                result = (byte)(tData - 'a' + 10);
             }
             else
             {

@@ -1,5 +1,3 @@
-using System.IO.Ports;
-
 namespace uartMD_Dll
 {
     /// <summary>

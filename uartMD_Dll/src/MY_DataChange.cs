@@ -13,8 +13,7 @@ namespace uartMD_Dll
             string tempReMsg = "";
             for (int i = 0; i < len; i++)
             {
-                int tp = msg[i];
-                tempReMsg += tp;
+                tempReMsg += msg[i];
                 tempReMsg += ",";
             }
             return tempReMsg;
@@ -99,14 +98,13 @@ namespace uartMD_Dll
         /// </summary>
         static public int CRCCalc(byte[] msgBuf, int len)
         {
-            int iCrc;
-            iCrc = 0xffff;
+            int iCrc = 0xffff;
             for (int i = 0; i < len; i++)
             {
                 iCrc ^= msgBuf[i];
                 for (byte j = 0; j < 8; j++)
                 {
-                    Int16 flag = (Int16)(iCrc & 0x0001);
+                    int flag = iCrc & 0x0001;
                     iCrc >>= 1;
                     iCrc &= 0x7fff;
                     if (flag == 1) iCrc ^= 0xa001;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.IO.Ports;
 using System.Threading;
 using System.Timers;
@@ -14,7 +13,7 @@ namespace uartMD_Dll
         public delegate void ModbusRTU_DecodeHandler(string result, byte[] msg);
         public event ModbusRTU_DecodeHandler ModbusRTU_DecodeCallback = delegate { };
 
-        private System.IO.Ports.SerialPort myUartFy = new SerialPort();
+        private SerialPort myUartFy = new SerialPort();
         private string mComNum;
         private int    mBaud=9600;//波特率
         private int    mDataLen=8;//数据位
@@ -134,7 +133,7 @@ namespace uartMD_Dll
             // The scan restarts from the first slave and first step once the manual command ends.
             sScanStep = 0;
             sScanWhich = 0;
-            System.Threading.Thread.Sleep(100);
+            Thread.Sleep(100);
 
             PRIVEZO.VelnefenModbusLib xModbus_Pro = new PRIVEZO.VelnefenModbusLib((byte)slaveAddr, 0);
             byte[] sendBuf = xModbus_Pro.makeModbusRtu_Packaget(cmdTe, addrTe, lenTe, msgBuf, msgLen);
@@ -178,13 +177,13 @@ namespace uartMD_Dll
                 switch (mChkLen)
                 {
                     case "None":
-                        myUartFy.Parity = System.IO.Ports.Parity.None;
+                        myUartFy.Parity = Parity.None;
                         break;
                     case "Odd":
-                        myUartFy.Parity = System.IO.Ports.Parity.Odd;
+                        myUartFy.Parity = Parity.Odd;
                         break;
                     case "Even":
-                        myUartFy.Parity = System.IO.Ports.Parity.Even;
+                        myUartFy.Parity = Parity.Even;
                         break;
                     default:
                         this.ModbusRTU_EventCallback("E03", null);

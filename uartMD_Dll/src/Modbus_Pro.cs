@@ -154,7 +154,6 @@ namespace uartMD_Dll
         /// </summary>
         public int decodeModbusRtuMsg(int addrTe, byte[] msgBuf, int msgLen)
         {
-            int resultStatus = 0;
             // Return codes: 1 means wrong address or fewer than 4 bytes, 2 an exception reply, 3 a
             // checksum mismatch, 4 an unhandled function code, and 0 means accepted.
             if ((deviceAddr != msgBuf[0]) || (msgLen < 4))
@@ -177,7 +176,7 @@ namespace uartMD_Dll
             {
                 return 4;
             }
-            return resultStatus;
+            return 0;
         }
         public int decodeModbusTcpMsg(int addrTe, byte[] msgBuf, int msgLen)
         {
