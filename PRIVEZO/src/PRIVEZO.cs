@@ -4,8 +4,7 @@ namespace PRIVEZO
 {
     /// <summary>
     /// Builds Modbus RTU and TCP request frames for one device address and parses replies. The
-    /// address and TCP transaction number are fixed at construction and are never changed by the
-    /// code shown.
+    /// address and TCP transaction number are fixed at construction.
     /// </summary>
     public class VelnefenModbusLib
     {
