@@ -135,8 +135,8 @@ namespace uartMD_Dll
             sScanWhich = 0;
             Thread.Sleep(100);
 
-            PRIVEZO.VelnefenModbusLib xModbus_Pro = new PRIVEZO.VelnefenModbusLib((byte)slaveAddr, 0);
-            byte[] sendBuf = xModbus_Pro.makeModbusRtu_Packaget(cmdTe, addrTe, lenTe, msgBuf, msgLen);
+            PRIVEZO.VelnefenModbusLib xModbusLib = new PRIVEZO.VelnefenModbusLib((byte)slaveAddr, 0);
+            byte[] sendBuf = xModbusLib.makeModbusRtu_Packaget(cmdTe, addrTe, lenTe, msgBuf, msgLen);
             myUartFy.Write(sendBuf, 0, sendBuf.Length);
             this.ModbusRTU_EventCallback("F00", null);
             Console.WriteLine("---发送数据！");
@@ -212,15 +212,15 @@ namespace uartMD_Dll
                     if (Environment.TickCount64 - sRecvTick > 50)
                         sRecvLen = 0;
                     sRecvLen += myUartFy.Read(sRecvBuf, sRecvLen, sRecvBuf.Length - sRecvLen);//读取数据
-                    int recvLen;
-                    while ((recvLen = this.rtuFrameLen()) <= sRecvLen)
+                    int frameLen;
+                    while ((frameLen = this.rtuFrameLen()) <= sRecvLen)
                     {
-                        byte[] recvBuf2 = new byte[recvLen];
-                        Array.Copy(sRecvBuf, 0, recvBuf2, 0, recvLen);
-                        sRecvLen -= recvLen;
-                        Array.Copy(sRecvBuf, recvLen, sRecvBuf, 0, sRecvLen);
-                        this.ModbusRTU_EventCallback("M00", recvBuf2);
-                        this.msgDecode(recvBuf2);
+                        byte[] frame = new byte[frameLen];
+                        Array.Copy(sRecvBuf, 0, frame, 0, frameLen);
+                        sRecvLen -= frameLen;
+                        Array.Copy(sRecvBuf, frameLen, sRecvBuf, 0, sRecvLen);
+                        this.ModbusRTU_EventCallback("M00", frame);
+                        this.msgDecode(frame);
                     }
                     sRecvTick = Environment.TickCount64;
                 }
@@ -375,7 +375,7 @@ namespace uartMD_Dll
             if (sScanDelayTime < sScanTimeThr)
                 return;
             sScanDelayTime = 0;
-            PRIVEZO.VelnefenModbusLib xModbus_Pro = new PRIVEZO.VelnefenModbusLib((byte)mListDeviceNode[sScanWhich].xSlaveAddr, 0);
+            PRIVEZO.VelnefenModbusLib xModbusLib = new PRIVEZO.VelnefenModbusLib((byte)mListDeviceNode[sScanWhich].xSlaveAddr, 0);
             // Each tick sends at most one request and advances the step. Empty reads fall through
             // to the next step in the same tick, in the order coils, discrete inputs, holding
             // registers, input registers.
@@ -386,7 +386,7 @@ namespace uartMD_Dll
                     if (mListDeviceNode[sScanWhich].xCoilLen == 0)
                         goto case 1;
                     sTempSlaveAddr = mListDeviceNode[sScanWhich].xSlaveAddr;
-                    byte[] sendBuf1 = xModbus_Pro.makeModbusRtu_Packaget(
+                    byte[] sendBuf1 = xModbusLib.makeModbusRtu_Packaget(
                          01, 0x0000, mListDeviceNode[sScanWhich].xCoilLen, null, 0);
                     myUartFy.Write(sendBuf1, 0, sendBuf1.Length);
                     break;
@@ -395,7 +395,7 @@ namespace uartMD_Dll
                     if (mListDeviceNode[sScanWhich].xDiscLen == 0)
                         goto case 2;
                     sTempSlaveAddr = mListDeviceNode[sScanWhich].xSlaveAddr;
-                    byte[] sendBuf2 = xModbus_Pro.makeModbusRtu_Packaget(
+                    byte[] sendBuf2 = xModbusLib.makeModbusRtu_Packaget(
                          02, 0x0000, mListDeviceNode[sScanWhich].xDiscLen, null, 0);
                     myUartFy.Write(sendBuf2, 0, sendBuf2.Length);
                     break;
@@ -404,7 +404,7 @@ namespace uartMD_Dll
                     if (mListDeviceNode[sScanWhich].xHoldingRegLen == 0)
                         goto case 3;
                     sTempSlaveAddr = mListDeviceNode[sScanWhich].xSlaveAddr;
-                    byte[] sendBuf3 = xModbus_Pro.makeModbusRtu_Packaget(
+                    byte[] sendBuf3 = xModbusLib.makeModbusRtu_Packaget(
                          0x03,
                             0x0000,
                             mListDeviceNode[sScanWhich].xHoldingRegLen,
@@ -423,7 +423,7 @@ namespace uartMD_Dll
                         break;
                     }
                     sTempSlaveAddr = mListDeviceNode[sScanWhich].xSlaveAddr;
-                    byte[] sendBuf4 = xModbus_Pro.makeModbusRtu_Packaget(
+                    byte[] sendBuf4 = xModbusLib.makeModbusRtu_Packaget(
                          4, 0x0000, mListDeviceNode[sScanWhich].xInputRegLen, null, 0);
                     myUartFy.Write(sendBuf4, 0, sendBuf4.Length);
                     sScanStep = 0;
